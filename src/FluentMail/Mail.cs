@@ -1,0 +1,9 @@
+namespace FluentMail
+{
+	public class Mail : FluentMailBase
+	{		
+		public Mail()
+		{
+		}
+	}
+}
