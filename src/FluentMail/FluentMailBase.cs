@@ -233,17 +233,18 @@ namespace FluentMail
 
 		public virtual IFluentMail HeadersEncoding( Encoding encoding )
 		{
-			throw new NotImplementedException("Header encoding not supported by this version of the .NET framework");
+			Configuration.HeadersEncoding = encoding;
+			return this;
 		}
 
 		public virtual IFluentMail WithAlternateView( IMessageTemplate content )
 		{
-			return WithAlternateView( content, new ContentType( "plain/text" ) );
+			return WithAlternateView( content, new ContentType( "text/plain" ) );
 		}
 
 		public virtual IFluentMail WithAlternateView( IMessageTemplate content, ContentType mimeType )
 		{
-			var view = new AlternateView( content.ToString(), mimeType );
+			var view = AlternateView.CreateAlternateViewFromString( content.ToString(), mimeType );
 			( ( IList<AlternateView> )Configuration.AlternateViews ).Add( view );
 			return this;
 		}
@@ -268,12 +269,12 @@ namespace FluentMail
 
 		public virtual IFluentMail WithAlternateView( string content )
 		{
-			return WithAlternateView( content, new ContentType( "plain/text" ) );
+			return WithAlternateView( content, new ContentType( "text/plain" ) );
 		}
 
 		public virtual IFluentMail WithAlternateView( string content, ContentType mimeType )
 		{
-			var view = new AlternateView( content, mimeType );
+			var view = AlternateView.CreateAlternateViewFromString( content, mimeType );
 			( ( IList<AlternateView> )Configuration.AlternateViews ).Add( view );
 			return this;
 		}
@@ -431,6 +432,9 @@ namespace FluentMail
 
 			if ( Configuration.BodyEncoding != null )
 				message.BodyEncoding = Configuration.BodyEncoding;
+
+			if ( Configuration.HeadersEncoding != null )
+				message.HeadersEncoding = Configuration.HeadersEncoding;
 
 			foreach ( IMailBox mailBox in Configuration.To )
 			{
