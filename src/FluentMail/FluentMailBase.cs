@@ -614,6 +614,11 @@ namespace FluentMail
 					invalid.Add( "There must be a recipient. [To] must be set " );
 				}
 
+				if ( From == null )
+				{
+					invalid.Add( "There must be a sender. [From] must be set " );
+				}
+
 				messages = invalid;
 
 				return invalid.Count == 0;

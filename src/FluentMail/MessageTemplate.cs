@@ -113,7 +113,7 @@ namespace FluentMail {
 				var message = new StringBuilder( _configuration.Text );
 
 				foreach ( Match expression in matches ) {
-					message.Replace( expression.Value, GetValue( expression.Value ).ToString() );
+					message.Replace( expression.Value, GetValue( expression.Value )?.ToString() );
 				}
 
 				return message.ToString();

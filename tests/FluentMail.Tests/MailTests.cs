@@ -93,6 +93,7 @@ namespace FluentMail.Tests
 		public async Task FillsTemplatesFromTextFileAndUri()
 		{
 			Assert.Equal( "Ann has 3 (Name) {Unknown}", new MessageTemplate().FromText( "{Name} has [Count] (Name) {Unknown}" ).DataFrom( Ann ).BetweenBraces().BetweenSquareBrackets().ToString() );
+			Assert.Equal( "Hi , 0", new MessageTemplate().FromText( "Hi {Name}, {Count}" ).DataFrom( new Data() ).BetweenBraces().ToString() );
 
 			string path = Path.GetTempFileName();
 			File.WriteAllText( path, "Dear (Name)" );
@@ -205,11 +206,13 @@ namespace FluentMail.Tests
 		}
 
 		[Fact]
-		public void SendWithoutBodyOrRecipientThrows()
+		public void SendWithoutBodyRecipientOrSenderThrows()
 		{
 			var error = Assert.Throws<InvalidEmailMessageConfigurationException>( () => new Mail().From( new MailBox( "me@example.com" ) ).Send() );
 			Assert.Equal( "Either the HTML message or Text message must be set|There must be a recipient. [To] must be set ", error.Message );
 			Assert.Throws<InvalidEmailMessageConfigurationException>( () => new Mail().Text( "x" ).SendAsync() );
+			error = Assert.Throws<InvalidEmailMessageConfigurationException>( () => new Mail().To( new MailBox( "you@example.com" ) ).Text( "x" ).Send() );
+			Assert.Equal( "There must be a sender. [From] must be set ", error.Message );
 		}
 
 		[Fact]
