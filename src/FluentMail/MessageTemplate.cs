@@ -123,10 +123,10 @@ namespace FluentMail {
 
 		#endregion
 
-		private object GetValue( string name ) {
+		private object GetValue( string placeholder ) {
 			Type type = _configuration.Data.GetType();
 
-			string propertyName = name.Substring( 1, name.Length - 2 );
+			string propertyName = placeholder.Substring( 1, placeholder.Length - 2 );
 
 			PropertyInfo property = type.GetProperty( propertyName, BindingFlags.Public | BindingFlags.Instance );
 			if ( property != null ) {
@@ -138,7 +138,7 @@ namespace FluentMail {
 				return field.GetValue( _configuration.Data );
 			}
 
-			return name;
+			return placeholder;
 		}
 
 		#region Nested type: Configuration
